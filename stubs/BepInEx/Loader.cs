@@ -43,7 +43,6 @@ namespace BepInEx.Bootstrap
 {
     public sealed class PluginInfo
     {
-        public string GUID { get; init; }
         public BaseUnityPlugin Instance { get; init; }
     }
 
@@ -56,12 +55,12 @@ namespace BepInEx.Bootstrap
         {
             var plugin = new GameObject("BepInEx_Manager").AddComponent<T>();
             string guid = typeof(T).GetCustomAttribute<BepInPlugin>().GUID;
-            PluginInfos[guid] = new PluginInfo { GUID = guid, Instance = plugin };
+            PluginInfos[guid] = new PluginInfo { Instance = plugin };
             return plugin;
         }
 
         /// <summary>Records another plug-in, which this host does not have, as loaded.</summary>
-        public static void MarkLoaded(string guid) => PluginInfos[guid] = new PluginInfo { GUID = guid };
+        public static void MarkLoaded(string guid) => PluginInfos[guid] = new PluginInfo();
     }
 }
 

@@ -45,6 +45,16 @@ public class Player : Humanoid
             m_enableAutoPickup = !m_enableAutoPickup;
             Message(MessageHud.MessageType.TopLeft, "Auto-pickup " + (m_enableAutoPickup ? "on" : "off"));
         }
+        // E harvests by hand: the nearest interactable within reach.
+        if (Input.GetKeyDown(KeyCode.E) && TakeInput())
+        {
+            var hits = new Collider[64];
+            int count = Physics.OverlapSphereNonAlloc(GetEyePoint(), m_maxInteractDistance, hits, m_interactMask, QueryTriggerInteraction.Collide);
+            var nearest = hits.Take(count).Where(hit => hit.GetComponentInParent<Interactable>() != null)
+                .OrderBy(hit => (hit.ClosestPoint(GetEyePoint()) - GetEyePoint()).sqrMagnitude).FirstOrDefault();
+            if (nearest)
+                Interact(nearest.gameObject, false, false);
+        }
         if (m_enableAutoPickup)
             AutoPickup(Time.deltaTime);
     }
@@ -90,12 +100,12 @@ public class Hud : MonoBehaviour
 
 public class MessageHud
 {
-    public enum MessageType { TopLeft, Center }
+    public enum MessageType { TopLeft }
 }
 
 public class Skills
 {
-    public enum SkillType { None, Farming }
+    public enum SkillType { None }
 }
 
 /// <summary>The game's console: the first word of a typed line picks the command.</summary>

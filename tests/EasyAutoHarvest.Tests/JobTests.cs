@@ -227,6 +227,8 @@ public sealed class JobTests : HostTest
         Run("wait 0.1");
         Assert.DoesNotContain(Ready, Output);
         Assert.Contains("inactive until the server supplies policy", Output);
+        Run("spawn MushroomSpot 1 0 1", "key E", "wait 0.1");
+        Assert.Contains("Player plays the interact animation at MushroomSpot(Clone)", Output);
     }
 
     [Fact]
@@ -235,8 +237,7 @@ public sealed class JobTests : HostTest
         string serverDir = Directory.CreateTempSubdirectory("eah").FullName;
         int port = Serve(serverDir, "--admin", "alice");
         Start("--connect", "127.0.0.1:" + port, "--id", "alice");
-        Assert.True(Until(() => Output.Contains(Ready)));
-        Assert.Contains("server: [Info   :Easy Auto Harvest] Easy Auto Harvest: server policy active; no player scanning.", Output);
+        Assert.True(Until(() => Output.Contains(Ready) && Output.Contains("server: [Info   :Easy Auto Harvest] Easy Auto Harvest: server policy active; no player scanning.")));
         string serverFile = Path.Combine(serverDir, "BepInEx", "config", "com.cysara.easyautoharvest.cfg");
         File.WriteAllText(serverFile, File.ReadAllText(serverFile).Replace("BlacklistedPrefabs = ", "BlacklistedPrefabs = FlintPiece"));
         Assert.True(Until(() => Plugin.Instance.Settings.Blacklist.Contains("FlintPiece")));
