@@ -215,6 +215,10 @@ public sealed class JobTests : HostTest
         Assert.Contains("Flint 1\nTotal weight", Output);
         Assert.Contains("Policy locked for this player: True; administrator: False", Output);
         Assert.Contains("BlacklistedPrefabs = \n", File.ReadAllText(ConfigPath));
+        Plugin.Instance.Settings.Blacklisted.Value = "";
+        Edit("BlacklistedPrefabs", "FlintPiece");
+        Run("eah reload");
+        Assert.Equal("MushroomSpot", Plugin.Instance.Settings.Blacklisted.Value);
     }
 
     [Fact]
