@@ -43,7 +43,6 @@ namespace BepInEx.Bootstrap
 {
     public sealed class PluginInfo
     {
-        public BaseUnityPlugin Instance { get; init; }
     }
 
     public static class Chainloader
@@ -54,12 +53,11 @@ namespace BepInEx.Bootstrap
         public static T Load<T>() where T : BaseUnityPlugin, new()
         {
             var plugin = new GameObject("BepInEx_Manager").AddComponent<T>();
-            string guid = typeof(T).GetCustomAttribute<BepInPlugin>().GUID;
-            PluginInfos[guid] = new PluginInfo { Instance = plugin };
+            MarkLoaded(typeof(T).GetCustomAttribute<BepInPlugin>().GUID);
             return plugin;
         }
 
-        /// <summary>Records another plug-in, which this host does not have, as loaded.</summary>
+        /// <summary>Records a plug-in as loaded, also one that this host does not have.</summary>
         public static void MarkLoaded(string guid) => PluginInfos[guid] = new PluginInfo();
     }
 }

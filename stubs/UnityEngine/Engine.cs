@@ -25,7 +25,7 @@ namespace UnityEngine
     {
         public static float realtimeSinceStartup { get; private set; }
         public static float deltaTime { get; private set; }
-        public static float timeScale { get; set; } = 1f;
+        public static float timeScale { get; } = 1f;
         private static readonly Stopwatch clock = Stopwatch.StartNew();
         private static double lastFrame;
 
