@@ -72,7 +72,7 @@ namespace Cysara.EasyAutoHarvest{internal sealed class Discovery{
  /// seen stops a resource found by both the fallback and the physics query from being listed twice.
  /// </summary>
  void AddCandidate(Resource resource,Vector3 eye,float reach,float now){if(!seen.Add(resource.Id)||resource.RetryAt>now)return;
-  try{Vector3 anchor;if(resource.Near(eye,reach,now,out anchor))Candidates.Add(resource);}
+  try{if(resource.Near(eye,reach,now,out _))Candidates.Add(resource);}
   catch(Exception exception){resource.RetryAt=now+10f;Plugin.Instance?.ReportError("discovery:"+resource.Kind,
    "Could not inspect "+resource.Prefab+"; retrying after 10 seconds.",exception);}}
 

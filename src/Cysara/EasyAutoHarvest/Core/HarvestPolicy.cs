@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MathMath = System.Math;
 
 namespace Cysara.EasyAutoHarvest.Core
 {
@@ -47,7 +46,7 @@ namespace Cysara.EasyAutoHarvest.Core
         public static float Interval(float value)
         {
             // NaN or infinity gives 0.25; 5 gives 2; 0.05 gives 0.1.
-            return float.IsNaN(value) || float.IsInfinity(value) ? .25f : MathMath.Max(.1f, MathMath.Min(2, value));
+            return float.IsNaN(value) || float.IsInfinity(value) ? .25f : Math.Max(.1f, Math.Min(2, value));
         }
 
         public static bool CanEdit(bool remote, bool applyingServer, bool ready, bool admin, bool locked, bool lockingEntry)

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MathMath = System.Math;
 namespace Cysara.EasyAutoHarvest.Core
 {
     // Exact immutable item/quality/world-level key.
@@ -47,11 +46,11 @@ namespace Cysara.EasyAutoHarvest.Core
         public bool CanFit(YieldEstimate estimate)
         {
             // Unknown yields need an empty slot and some weight headroom.
-            if (!estimate.Known) return emptySlots > 0 && weightLeft > 0; // Unknown yields require clear room.
+            if (!estimate.Known) return emptySlots > 0 && weightLeft > 0;
             // Zero counts, zero stack sizes and NaN or negative weights never fit.
             if (estimate.Count < 1 || estimate.MaxStack < 1 || float.IsNaN(estimate.UnitWeight) || estimate.UnitWeight < 0) return false;
             long unmatched = space.TryGetValue(estimate.Key, out long value) ? value : 0;
-            long overflow = Math.Max(0, (long)estimate.Count - unmatched); // Underflow-safe overflow.
+            long overflow = Math.Max(0, estimate.Count - unmatched); // Underflow-safe overflow.
             // Ceiling division: 25 items, 5 free in stacks, stack 10 gives an overflow of 20 and
             // needs 2 new slots.
             long newSlots = (overflow + estimate.MaxStack - 1) / estimate.MaxStack;
@@ -63,7 +62,7 @@ namespace Cysara.EasyAutoHarvest.Core
             if (!CanFit(estimate)) { emptySlots = 0; weightLeft = -1; return; }
             if (!estimate.Known) { emptySlots = 0; weightLeft = -1; return; }
             long unmatched = space.TryGetValue(estimate.Key, out long value) ? value : 0;
-            long overflow = Math.Max(0, (long)estimate.Count - unmatched);
+            long overflow = Math.Max(0, estimate.Count - unmatched);
             long newSlots = (overflow + Math.Max(1, estimate.MaxStack) - 1) / Math.Max(1, estimate.MaxStack);
             emptySlots = (int)Math.Max(0, emptySlots - newSlots);
             // Leftover room for the key: 12 items, 5 free, stack 10 gives an overflow of 7 in 1
