@@ -70,5 +70,5 @@ namespace Cysara.EasyAutoHarvest{internal sealed class HarvestScanner{readonly D
    Patched(AccessTools.Method(type,"Drop"))||(type==typeof(PickableItem)&&Patched(AccessTools.Method(type,"GetStackSize")));}
  static bool Patched(System.Reflection.MethodInfo method){var patch=Harmony.GetPatchInfo(method);
   // Patches by this add-on's own Harmony id are ignored.
-  return patch!=null&&patch.Owners.Any(owner=>owner!="com.cysara.easyautoharvest");}}
+  return patch!=null&&patch.Owners.Any(owner=>owner!=Plugin.Guid);}}
 }

@@ -46,7 +46,7 @@ namespace Cysara.EasyAutoHarvest
                 try { PickupRangeHooks.Install(harmony); PickupHookReady = true; }
                 catch (Exception error) { DisablePickupManagement(error); }
                 RegisterCommands();
-                LogInfo("Easy Auto Harvest 1.1.0 loaded; waiting for a world.");
+                LogInfo(ModName + " " + ModVersion + " loaded; waiting for a world.");
             }
             catch (Exception error)
             {

@@ -50,7 +50,7 @@ namespace Cysara.EasyAutoHarvest
             // Saving is held off through binding, seeding and removal so the file is written once,
             // at the end.
             config.SaveOnConfigSet = false;
-            Sync = new ConfigSync("com.cysara.easyautoharvest") { DisplayName = "Easy Auto Harvest", CurrentVersion = "1.1.0", MinimumRequiredVersion = "1.1.0", ModRequired = false };
+            Sync = new ConfigSync(Plugin.Guid) { DisplayName = Plugin.ModName, CurrentVersion = Plugin.ModVersion, MinimumRequiredVersion = "1.1.0", ModRequired = false };
             Lock = config.Bind("Server", "LockConfiguration", true, "Lock shared settings to server administrators. Unlocking permits edits to shared policy, not personal policy.");
             shared.Add(Lock, Sync.AddLockingConfigEntry(Lock));
             Enabled = Bind("Enabled", true, "Allow automatic harvesting. Local pause cannot override this setting.");
