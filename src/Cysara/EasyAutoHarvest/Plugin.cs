@@ -160,9 +160,9 @@ namespace Cysara.EasyAutoHarvest
 
         private PolicyStatus Status()
         {
-            var z = ZNet.instance;
+            var znet = ZNet.instance;
             return HarvestPolicy.Evaluate(
-                z && ZNetScene.instance, z && z.IsDedicated(), z && z.IsServer(),
+                znet && ZNetScene.instance, znet && znet.IsDedicated(), znet && znet.IsServer(),
                 ZNet.GetConnectionStatus() == ZNet.ConnectionStatus.Connected,
                 Settings.Sync.InitialSyncDone && !Settings.Sync.IsSourceOfTruth,
                 Settings.AllReceived,
@@ -190,11 +190,11 @@ namespace Cysara.EasyAutoHarvest
 
         private bool PickupCompanionConflict()
         {
-            var z = ZNet.instance;
+            var znet = ZNet.instance;
             // The conflict counts only while this plugin would really change the range: hook
             // ready, managed range on, and policy in force as host or as a synced client.
-            return enabled && PickupHookReady && z && ZNetScene.instance && Settings.ManagePickupRange.Value
-                   && (z.IsServer() || (ZNet.GetConnectionStatus() == ZNet.ConnectionStatus.Connected
+            return enabled && PickupHookReady && znet && ZNetScene.instance && Settings.ManagePickupRange.Value
+                   && (znet.IsServer() || (ZNet.GetConnectionStatus() == ZNet.ConnectionStatus.Connected
                        && Settings.Sync.InitialSyncDone && !Settings.Sync.IsSourceOfTruth && Settings.AllReceived))
                    && Chainloader.PluginInfos.ContainsKey(PickupCompanionGuid);
         }

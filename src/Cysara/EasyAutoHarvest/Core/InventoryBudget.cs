@@ -49,8 +49,8 @@ namespace Cysara.EasyAutoHarvest.Core
             if (!estimate.Known) return emptySlots > 0 && weightLeft > 0;
             // Zero counts, zero stack sizes and NaN or negative weights never fit.
             if (estimate.Count < 1 || estimate.MaxStack < 1 || float.IsNaN(estimate.UnitWeight) || estimate.UnitWeight < 0) return false;
-            long unmatched = space.TryGetValue(estimate.Key, out long value) ? value : 0;
-            long overflow = Math.Max(0, estimate.Count - unmatched); // Underflow-safe overflow.
+            long stackRoom = space.TryGetValue(estimate.Key, out long value) ? value : 0;
+            long overflow = Math.Max(0, estimate.Count - stackRoom); // Underflow-safe overflow.
             // Ceiling division: 25 items, 5 free in stacks, stack 10 gives an overflow of 20 and
             // needs 2 new slots.
             long newSlots = (overflow + estimate.MaxStack - 1) / estimate.MaxStack;
@@ -61,13 +61,13 @@ namespace Cysara.EasyAutoHarvest.Core
             // A failed or unknown reservation marks the budget full, so every later CanFit fails.
             if (!CanFit(estimate)) { emptySlots = 0; weightLeft = -1; return; }
             if (!estimate.Known) { emptySlots = 0; weightLeft = -1; return; }
-            long unmatched = space.TryGetValue(estimate.Key, out long value) ? value : 0;
-            long overflow = Math.Max(0, estimate.Count - unmatched);
+            long stackRoom = space.TryGetValue(estimate.Key, out long value) ? value : 0;
+            long overflow = Math.Max(0, estimate.Count - stackRoom);
             long newSlots = (overflow + Math.Max(1, estimate.MaxStack) - 1) / Math.Max(1, estimate.MaxStack);
             emptySlots = (int)Math.Max(0, emptySlots - newSlots);
             // Leftover room for the key: 12 items, 5 free, stack 10 gives an overflow of 7 in 1
             // new slot, leaving 0 + 10 - 7 = 3.
-            space[estimate.Key] = Math.Max(0, unmatched - estimate.Count) + newSlots * estimate.MaxStack - overflow;
+            space[estimate.Key] = Math.Max(0, stackRoom - estimate.Count) + newSlots * estimate.MaxStack - overflow;
             weightLeft -= (double)estimate.UnitWeight * estimate.Count;
         }
     }
