@@ -10,11 +10,10 @@ public class Game : MonoBehaviour
 {
     public static Game instance;
     public static int m_worldLevel;
-    /// <summary>The world's resource rate.</summary>
-    public float m_resourceRate = 1f;
     private void Awake() => instance = this;
-    public int ScaleDrops(GameObject drop, int amount) => (int)Math.Round(amount * m_resourceRate);
-    public int ScaleDrops(ItemDrop.ItemData drop, int amount) => (int)Math.Round(amount * m_resourceRate);
+    // The world's resource rate is 1, so drops keep their amount.
+    public int ScaleDrops(GameObject drop, int amount) => amount;
+    public int ScaleDrops(ItemDrop.ItemData drop, int amount) => amount;
 }
 
 public class ItemDrop : MonoBehaviour
@@ -92,10 +91,10 @@ public class Inventory(int width, int height)
         && other.m_quality == item.m_quality && other.m_worldLevel == item.m_worldLevel).ToList();
 }
 
+/// <summary>No resource here has extra drops.</summary>
 public class DropTable
 {
-    public List<GameObject> m_drops = new List<GameObject>();
-    public bool IsEmpty() => m_drops.Count == 0;
+    public bool IsEmpty() => true;
 }
 
 public class Pickable : MonoBehaviour, Interactable
@@ -128,8 +127,6 @@ public class Pickable : MonoBehaviour, Interactable
     {
         m_picked = true;
         Drop(m_itemPrefab, m_dontScale ? m_amount : Math.Max(m_minAmountScaled, Game.instance.ScaleDrops(m_itemPrefab, m_amount)));
-        foreach (var extra in m_extraDrops.m_drops)
-            Drop(extra, 1);
     }
 
     private void Drop(GameObject prefab, int stack) => ItemDrop.DropItem(prefab, transform.position, stack);
@@ -174,20 +171,18 @@ public class PickableItem : MonoBehaviour, Interactable
 
 public class Floating : MonoBehaviour
 {
-    public bool m_inTar;
-    public bool IsInTar() => m_inTar;
+    public bool IsInTar() => false;
 }
 
-/// <summary>A ward: points within its radius are denied to the local player unless it permits them.</summary>
+/// <summary>A ward: points within its radius are denied to the local player.</summary>
 public class PrivateArea : MonoBehaviour
 {
     private static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
     public float m_radius = 5f;
-    public bool m_permitsLocalPlayer;
 
     private void Awake() => m_allAreas.Add(this);
     private void OnDestroy() => m_allAreas.Remove(this);
 
     public static bool CheckAccess(Vector3 point, float radius, bool flash, bool wardCheck) =>
-        !m_allAreas.Any(area => area.isActiveAndEnabled && !area.m_permitsLocalPlayer && (point - area.transform.position).magnitude <= area.m_radius + radius);
+        !m_allAreas.Any(area => area.isActiveAndEnabled && (point - area.transform.position).magnitude <= area.m_radius + radius);
 }

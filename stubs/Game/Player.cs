@@ -32,9 +32,8 @@ public class Player : Humanoid
     public float m_maxInteractDistance = 5f, m_autoPickupRange = 2f, m_maxCarryWeight = 300f;
     private int m_interactMask = ~0;
     private float m_lastHoverInteractTime;
-    // The player's states, off unless set.
-    public bool m_dead, m_teleporting, m_inCutscene, m_inIntro, m_inAttack, m_inDodge, m_inPlaceMode, m_inputTaken;
-    public IDoodadController m_doodadController;
+    // Of the player's states only death is kept; the others stay off.
+    public bool m_dead;
 
     private void Awake() => m_localPlayer = this;
 
@@ -79,23 +78,22 @@ public class Player : Humanoid
     public void Message(MessageHud.MessageType type, string text) => Console.WriteLine("[" + type + "] " + text);
     public Vector3 GetEyePoint() => transform.position + new Vector3(0f, 1.5f, 0f);
     public float GetMaxCarryWeight() => m_maxCarryWeight;
-    private bool TakeInput() => !m_inputTaken;
+    private bool TakeInput() => true;
     public bool IsDead() => m_dead;
-    public bool IsTeleporting() => m_teleporting;
-    public bool InCutscene() => m_inCutscene;
-    public bool InIntro() => m_inIntro;
-    public bool InAttack() => m_inAttack;
-    public bool InDodge() => m_inDodge;
-    public bool InPlaceMode() => m_inPlaceMode;
-    public IDoodadController GetDoodadController() => m_doodadController;
+    public bool IsTeleporting() => false;
+    public bool InCutscene() => false;
+    public bool InIntro() => false;
+    public bool InAttack() => false;
+    public bool InDodge() => false;
+    public bool InPlaceMode() => false;
+    public IDoodadController GetDoodadController() => null;
 }
 
 public class Hud : MonoBehaviour
 {
     public static Hud instance;
-    public static bool m_radialOpen;
     private void Awake() => instance = this;
-    public static bool InRadial() => m_radialOpen;
+    public static bool InRadial() => false;
 }
 
 public class MessageHud

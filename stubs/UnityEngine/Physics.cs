@@ -32,13 +32,6 @@ namespace UnityEngine
             Math.Clamp(point.x, center.x - size.x / 2, center.x + size.x / 2),
             Math.Clamp(point.y, center.y - size.y / 2, center.y + size.y / 2),
             Math.Clamp(point.z, center.z - size.z / 2, center.z + size.z / 2));
-
-        protected static Vector3 Sphere(Vector3 point, Vector3 center, float radius)
-        {
-            var offset = point - center;
-            float distance = offset.magnitude;
-            return distance <= radius ? point : center + offset * (radius / distance);
-        }
     }
 
     public class BoxCollider : Collider
@@ -50,28 +43,25 @@ namespace UnityEngine
     public class SphereCollider : Collider
     {
         public float radius = .5f;
-        public override Vector3 ClosestPoint(Vector3 position) => Sphere(position, Center, radius);
-    }
-
-    /// <summary>Upright: a segment along y with hemispheres at its ends.</summary>
-    public class CapsuleCollider : Collider
-    {
-        public float radius = .5f, height = 2f;
 
         public override Vector3 ClosestPoint(Vector3 position)
         {
-            var middle = Center;
-            float half = Math.Max(0f, height / 2 - radius);
-            return Sphere(position, new Vector3(middle.x, Math.Clamp(position.y, middle.y - half, middle.y + half), middle.z), radius);
+            var offset = position - Center;
+            float distance = offset.magnitude;
+            return distance <= radius ? position : Center + offset * (radius / distance);
         }
     }
 
-    /// <summary>Shaped as a box.</summary>
+    /// <summary>Shaped as a sphere.</summary>
+    public class CapsuleCollider : SphereCollider
+    {
+    }
+
+    /// <summary>Shaped as a unit box.</summary>
     public class MeshCollider : Collider
     {
         public bool convex;
-        public Vector3 size = Vector3.one;
-        public override Vector3 ClosestPoint(Vector3 position) => Box(position, Center, size);
+        public override Vector3 ClosestPoint(Vector3 position) => Box(position, Center, Vector3.one);
     }
 
     public static class Physics
